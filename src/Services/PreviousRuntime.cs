@@ -1,0 +1,6 @@
+namespace ZalreBex.Desktop.Services;
+
+/// <summary>
+/// Compatible records whether this runtime can run the current version.
+/// </summary>
+internal sealed record PreviousRuntime(string Python, string Version, bool Compatible);
