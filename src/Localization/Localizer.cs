@@ -30,10 +30,10 @@ internal static class Localizer
     /// Falls back from the chosen language to English, then to the key itself, so a missing string
     /// shows its key.
     /// </summary>
-    public static string Translate(string key) =>
+    public static string T(string key) =>
         Current.TryGetValue(key, out var text) || English.TryGetValue(key, out text) ? text : key;
 
-    public static string TranslateEnglish(string key) =>
+    public static string E(string key) =>
         English.TryGetValue(key, out var text) ? text : key;
 
     public static bool Has(string key) => English.ContainsKey(key) || Current.ContainsKey(key);
@@ -41,8 +41,8 @@ internal static class Localizer
     /// <summary>
     /// Numbers and dates follow CurrentCulture, not the chosen language.
     /// </summary>
-    public static string Format(string key, params object[] arguments) =>
-        string.Format(System.Globalization.CultureInfo.CurrentCulture, Translate(key), arguments);
+    public static string F(string key, params object[] arguments) =>
+        string.Format(System.Globalization.CultureInfo.CurrentCulture, T(key), arguments);
 
     private static Dictionary<string, string> Load(string language)
     {

@@ -7,7 +7,37 @@ internal sealed partial class AppSettingsJson : JsonSerializerContext;
 
 public sealed class AppSettings
 {
+    private static string FilePath => Path.Combine(AppInfo.DataDirectory, "settings.json");
+
+    /// <summary>
+    /// The one instance every window and service reads; a missing or unreadable file gives the
+    /// defaults.
+    /// </summary>
+    public static AppSettings Shared { get; } = Load();
+
     public AppSettings() { }
+
+    private static AppSettings Load()
+    {
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize(File.ReadAllText(FilePath),
+                AppSettingsJson.Default.AppSettings) ?? new AppSettings();
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            return new AppSettings();
+        }
+    }
+
+    public void Save()
+    {
+        Directory.CreateDirectory(AppInfo.DataDirectory);
+        File.WriteAllText(FilePath,
+            System.Text.Json.JsonSerializer.Serialize(this, AppSettingsJson.Default.AppSettings));
+    }
+
     /// <summary>
     /// Copies every stored preference from source, which must not be null.
     /// </summary>
@@ -44,7 +74,7 @@ public sealed class AppSettings
 
     public List<string> DismissedAnnouncementIds { get; set; } = [];
 
-    public string DisplayLanguage { get; set; } = Localization.DefaultLanguage;
+    public string DisplayLanguage { get; set; } = "system";
 
     public bool ExpandedVpnRouteWarning { get; set; } = false;
 }

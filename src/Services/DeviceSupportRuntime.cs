@@ -106,7 +106,7 @@ public sealed class DeviceSupportRuntime
         {
             State = Directory.Exists(InstallDirectory)
                 ? DeviceSupportState.NeedsUpdate
-                : DeviceSupportState.NeedsInstall;
+                : DeviceSupportState.NeedsInstallation;
         }
         InspectPrevious();
         DiagnosticLog.Append(

@@ -21,8 +21,8 @@ internal static class DiskSpace
         }
     };
 
-    public static long Required(long artifactSize, bool expandedSize) =>
-        (expandedSize ? artifactSize : 0) + Math.Max(400L * 1024 * 1024, artifactSize * 10);
+    public static long Required(long artifactSize, bool downloading) =>
+        (downloading ? artifactSize : 0) + Math.Max(400L * 1024 * 1024, artifactSize * 10);
 
     public static void Ensure(string folder, long required)
     {

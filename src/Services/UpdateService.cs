@@ -132,7 +132,7 @@ public sealed class UpdateService
         // A file that cannot be deleted stays behind, but the new file uses a versioned name and
         // is created fresh.
         foreach (var leftover in Directory.EnumerateFiles(directory)) TryDelete(leftover);
-        string destination = Path.Combine(directory, $"SelreTix-Setup-{update.Version}-{update.Build}.exe");
+        string destination = Path.Combine(directory, $"ZalreBexCompanion-Setup-{update.Version}-{update.Build}.exe");
         DiagnosticLog.Append($"Downloading update {update.Url}");
 
         using (var response = await http.GetAsync(update.Url, HttpCompletionOption.ResponseHeadersRead, cancel))

@@ -4,7 +4,7 @@ namespace ZalreBex.Desktop.Services.Troubleshooting;
 
 public sealed record CheckResult(string Id, CheckStatus Status, JsonObject Data, string? Fix)
 {
-    public bool NeedsAttention => Status == CheckStatus.Bad || Status == CheckStatus.Warn;
+    public bool NeedsAttention => Status == CheckStatus.Fail || Status == CheckStatus.Warning;
 
     public string? Text(string key) =>
         Data.TryGetPropertyValue(key, out var node) && node is JsonValue v && v.TryGetValue<string>(out var s) ? s : node?.ToJsonString();
@@ -28,7 +28,7 @@ public sealed record Problem(
 
 public sealed record FixInfo(
     string Id, Runner Runner,
-    bool Confirm = false, bool Elevated = false, bool OpensSomething = false)
+    bool Confirm = false, bool Elevates = false, bool OpensElsewhere = false)
 {
-    public bool Safe => !Confirm && !Elevated && !OpensSomething;
+    public bool Safe => !Confirm && !Elevates && !OpensElsewhere;
 }

@@ -47,7 +47,7 @@ internal sealed class NativeFixes
 				var sessions = HostStatus.From(backend.Status)?.Sessions ?? [];
 
 				foreach (var session in sessions)
-					await backend.SendAsync("forget", new("id", JsonValue.Create(session.Id)));
+					await backend.SendAsync("forget", ("id", JsonValue.Create(session.Id)));
 
 				await backend.SendAsync("rotate_pin");
 
@@ -58,7 +58,7 @@ internal sealed class NativeFixes
 
 				return FixResult.Succeeded(fix);
 			case "enable_sleep_prevention":
-				await backend.SendAsync("prevent_sleep", new("enabled", JsonValue.Create(true)));
+				await backend.SendAsync("prevent_sleep", ("enabled", JsonValue.Create(true)));
 
 				return FixResult.Succeeded(fix);
 			case "restart_device_support":

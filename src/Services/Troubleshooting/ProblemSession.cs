@@ -211,7 +211,7 @@ namespace ZalreBex.Desktop.Services.Troubleshooting
 
             var result = await engine.RunFixAsync(fix);
             // An engine reply coded CANCELED is shown as canceled rather than failed.
-            fixes[fix] = new FixProgress(result.Ok ? FixPhase.Ok : result.Code == "CANCELED" ? FixPhase.Canceled : FixPhase.Failed, result);
+            fixes[fix] = new FixProgress(result.Ok ? FixPhase.Succeeded : result.Code == "CANCELED" ? FixPhase.Canceled : FixPhase.Failed, result);
             Changed?.Invoke();
 
             if (recheck)
