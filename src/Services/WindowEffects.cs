@@ -14,7 +14,7 @@ internal static class WindowEffects
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
 
-    internal static void Apply(Window window, bool flyout)
+    internal static void Apply(Window window, bool flyout = false)
     {
         // Flyouts ask for acrylic first, all other windows for Mica.
         window.TransparencyLevelHint = flyout

@@ -42,8 +42,8 @@ public interface ICompanionControl
 public interface ITroubleshootSystem
 {
     bool IsWindows { get; }
-    Task<FirewallState> FirewallAsync(string devicesParameter);
-    Task<IReadOnlyList<NetworkProfile>> NetworkProfilesAsync();
+    Task<FirewallState?> FirewallAsync(string devicesParameter);
+    Task<IReadOnlyList<NetworkProfile>?> NetworkProfilesAsync();
     AppleServiceState AppleService();
     PowerState Power();
     string Proxy();
