@@ -100,9 +100,9 @@ public sealed class CompanionApp : Application
         // uninstall copies left in the temp folder.
         InstallLeftovers.DeleteFinishedUpdates(
             InstallLeftovers.UpdatesFolder, AppInfo.Build);
-        // No script path is given here, so the cleanup has no script of its own to spare.
+        // No path is excepted here: the tray app never runs from an uninstall copy.
         InstallLeftovers.DeleteStaleUninstallCopies(
-            Path.GetTempPath(), scriptPath: null);
+            Path.GetTempPath(), except: null);
 
         var runtime = new DeviceSupportRuntime();
         backend = new BackendHost(runtime);

@@ -60,7 +60,7 @@ internal sealed class InstallerWindow : Window
         FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI, sans-serif");
         FontSize = 13;
         ExtendClientAreaToDecorationsHint = true;
-        WindowEffects.Apply(this, acrylic: false);
+        WindowEffects.Apply(this);
 
         var page = new StackPanel { Spacing = 6, VerticalAlignment = VerticalAlignment.Top,
                                     HorizontalAlignment = HorizontalAlignment.Center,

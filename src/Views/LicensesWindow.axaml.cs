@@ -28,7 +28,7 @@ internal sealed partial class LicensesWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI, sans-serif");
         Icon = AppAssets.AppIcon;
-        WindowEffects.Apply(this, acrylic: false);
+        WindowEffects.Apply(this);
 
         // The first button takes the window title and brings back the notices page.
         var buttons = Components.Row(Components.Button(Localizer.T("help.licensesTitle"), ShowNotices));

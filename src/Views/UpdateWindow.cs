@@ -37,7 +37,7 @@ internal sealed class UpdateWindow : Window
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = new("Segoe UI Variable Text, Segoe UI, sans-serif");
-        WindowEffects.Apply(this, resizable: false);
+        WindowEffects.Apply(this);
 
         var logo = new Image { Source = AppAssets.AppIconImage, Width = 64, Height = 64, VerticalAlignment = VerticalAlignment.Top };
         var text = new StackPanel { Spacing = 8 };
@@ -69,7 +69,7 @@ internal sealed class UpdateWindow : Window
         SetButtons(null, Components.Button(Localizer.T("update.cancel"), Close));
         try
         {
-            var update = await updates.CheckAsync(manual: true);
+            var update = await updates.CheckAsync(userInitiated: true);
             if (update is not null)
             {
                 ShowAvailable(update);
@@ -92,7 +92,7 @@ internal sealed class UpdateWindow : Window
         heading.Text = Localizer.F("update.available", "ZalreBex Companion");
         // Both labels come from one comparison so the current and new texts are formatted
         // consistently, including the build numbers.
-        var (currentText, newText) = VersionLabel.Compare(AppInfo.Version, AppInfo.Build, update.Version, update.Build);
+        var (newText, currentText) = VersionLabel.Compare(update.Version, update.Build, AppInfo.Version, AppInfo.Build);
         detail.Text = Localizer.F("update.availableDetail", "ZalreBex Companion", newText, currentText);
         var notesPanel = new StackPanel { Spacing = 6, Margin = new(0, 6, 0, 0) };
         notesPanel.Children.Add(Components.Medium(Localizer.T("update.releaseNotes"), 12));
@@ -148,7 +148,7 @@ internal sealed class UpdateWindow : Window
                 amount.Text = Localizer.F("update.progress", (p.Value / 1_000_000.0).ToString("F1"), (p.Total / 1_000_000.0).ToString("F1"));
             }), download.Token);
             heading.Text = Localizer.T("update.ready");
-            detail.Text = Localizer.F("update.readyDetail", "ZalreBex Companion", VersionLabel.Compare(AppInfo.Version, AppInfo.Build, update.Version, update.Build).NewText);
+            detail.Text = Localizer.F("update.readyDetail", "ZalreBex Companion", VersionLabel.Compare(update.Version, update.Build, AppInfo.Version, AppInfo.Build).Feed);
             body.Content = null;
             SetButtons(null, Default(Components.Prominent(Localizer.T("update.installRelaunch"), async () =>
             {

@@ -7,7 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using ZalreBex.Desktop.Services;
-using static ZalreBex.Desktop.Views.Installer.Components;
+using static ZalreBex.Desktop.Views.Components;
 
 namespace ZalreBex.Desktop.Views.Installer;
 

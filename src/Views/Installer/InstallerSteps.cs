@@ -5,7 +5,7 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using static ZalreBex.Desktop.Views.Installer.Components;
+using static ZalreBex.Desktop.Views.Components;
 
 namespace ZalreBex.Desktop.Views.Installer;
 

@@ -22,7 +22,7 @@ internal sealed class RemoteDeviceWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI, sans-serif");
         Icon = AppAssets.AppIcon;
-        WindowEffects.Apply(this, transparent: false);
+        WindowEffects.Apply(this);
 
         Content = new RemoteDevicePanel(backend);
     }

@@ -8,6 +8,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using ZalreBex.Desktop.Localization;
 using ZalreBex.Desktop.Views.Icons;
 
 namespace ZalreBex.Desktop.Views.Setup;

@@ -39,7 +39,7 @@ internal sealed class TroubleshootingWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI, sans-serif");
         Icon = AppAssets.AppIcon;
-        WindowEffects.Apply(this, dark: false);
+        WindowEffects.Apply(this);
 
         var body = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         body.Children.Add(header);
@@ -64,7 +64,7 @@ internal sealed class TroubleshootingWindow : Window
 
     public void ShowStart()
     {
-        header.Content = TroubleshootStyle.Header();
+        header.Content = TroubleshootStyle.Header(null);
         var page = new StartPage(engine,
             () => HostStatus.From(backend.Status)?.RemoteEnabled ?? false,
             open: Open,
