@@ -92,7 +92,8 @@ public sealed class CompanionApp : Application
         if (!SingleInstance.TryAcquire())
         {
             SingleInstance.SignalRunningInstance();
-            desktop.Shutdown();
+            // Posted: shutting down before the main loop runs ends the process with an error.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown());
             return;
         }
 

@@ -43,7 +43,8 @@ internal static class TrayPlacement
 
     public static void Show(MainWindow popup, bool activate)
     {
-        if (popup.Screens.Primary is { } screen)
+        // Under X11 no screen may be marked primary; the first one stands in for it.
+        if ((popup.Screens.Primary ?? popup.Screens.All.FirstOrDefault()) is { } screen)
         {
             var work = screen.WorkingArea;
             var scale = screen.Scaling;
