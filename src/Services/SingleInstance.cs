@@ -9,7 +9,9 @@ namespace ZalreBex.Desktop.Services;
 /// </summary>
 internal static class SingleInstance
 {
-    private static readonly string Name = "ZalreBexCompanion-" + Environment.UserName;
+    // Named after the data folder, so one instance runs per folder, that is per user.
+    private static readonly string Name = "ZalreBexCompanion-" + Convert.ToHexStringLower(
+        System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(AppInfo.DataDirectory)))[..16];
     // Kept for the life of the process; the mutex is released when the process ends.
     private static Mutex? mutex;
 
