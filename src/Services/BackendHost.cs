@@ -192,7 +192,9 @@ public sealed class BackendHost : IDeviceBackend, IDisposable
                 Dispatcher.UIThread.Post(() => Fail(T("runtime.stoppedUnexpectedly")));
             }
         }
-        catch (Exception ex)
+        // A replaced child's handle is disposed under this loop; only the current child's end
+        // is a failure.
+        catch (Exception ex) when (child == process)
         {
             Dispatcher.UIThread.Post(() => Fail(ex.Message));
         }

@@ -81,10 +81,17 @@ public sealed class BackendTests
     [AvaloniaFact]
     public async Task AppleServiceProbeSeesTheService()
     {
-        using var service = Process.Start(StandIns.Python, [Path.Combine(StandIns.Repository, "stubs", "apple-mobile-device-service.py")]);
+        var start = new ProcessStartInfo(StandIns.Python) { RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(StandIns.Repository, "stubs", "apple-mobile-device-service.py"));
+        using var service = Process.Start(start)!;
         using var backend = new BackendHost(new DeviceSupportRuntime());
         // The stand-in may take a moment to listen (or another copy already does).
-        await StandIns.Until(() => { backend.CheckAppleDeviceSupportAsync().Wait(); return backend.AppleDeviceSupportAvailable == true; }, "the service");
+        for (var attempt = 0; attempt < 100 && backend.AppleDeviceSupportAvailable != true; attempt++)
+        {
+            await backend.CheckAppleDeviceSupportAsync();
+            await Task.Delay(50);
+        }
+        Assert.True(backend.AppleDeviceSupportAvailable);
         service.Kill();
     }
 
