@@ -266,9 +266,10 @@ public sealed class DeviceSupportRuntime
                 DiagnosticLog.Append("Device support: keeping the installed runtime, which still matches this version");
                 // installation is cleared on the UI thread, under the gate, so a later RetryAsync
                 // or ReinstallAsync can start a fresh run while this task still completes with a
-                // usable path.
-                Dispatcher.UIThread.Post(() => { lock (gate) installation = null; });
+                // usable path. It is cleared after Ready is reported, so a caller that runs between
+                // the two never finds no task while the state is still Installing.
                 Report(DeviceSupportState.Ready, Localizer.T("setup.supportReady"), null);
+                Dispatcher.UIThread.Post(() => { lock (gate) installation = null; });
                 return PythonPath;
             }
             var fallback = FallbackAfterFailure();
@@ -278,8 +279,8 @@ public sealed class DeviceSupportRuntime
                 ErrorDetail = detail;
                 UsePrevious(fallback);
                 DiagnosticLog.Append($"Device support: update failed; running the previous pymobiledevice3 {fallback.Version} until it installs");
-                Dispatcher.UIThread.Post(() => { lock (gate) installation = null; });
                 Report(DeviceSupportState.Ready, Localizer.T("setup.supportReady"), null);
+                Dispatcher.UIThread.Post(() => { lock (gate) installation = null; });
                 return PythonPath;
             }
             // The failure is applied on the UI thread, after any progress reports already posted,
