@@ -81,9 +81,7 @@ public sealed class BackendTests
     [AvaloniaFact]
     public async Task AppleServiceProbeSeesTheService()
     {
-        var start = new ProcessStartInfo(StandIns.Python) { RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(StandIns.Repository, "stubs", "apple-mobile-device-service.py"));
-        using var service = Process.Start(start)!;
+        using var service = StandIns.AppleService();
         using var backend = new BackendHost(new DeviceSupportRuntime());
         // The stand-in may take a moment to listen (or another copy already does).
         for (var attempt = 0; attempt < 100 && backend.AppleDeviceSupportAvailable != true; attempt++)

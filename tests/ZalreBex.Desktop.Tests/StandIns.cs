@@ -13,6 +13,14 @@ internal static class StandIns
     private static string Up(string folder) =>
         Directory.Exists(Path.Combine(folder, "stubs")) ? folder : Up(Path.GetDirectoryName(folder.TrimEnd('/'))!);
 
+    /// <summary>Apple's Mobile Device Service stand-in on 127.0.0.1:27015 (or a copy already there).</summary>
+    public static System.Diagnostics.Process AppleService()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(Python) { RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(Repository, "stubs", "apple-mobile-device-service.py"));
+        return System.Diagnostics.Process.Start(start)!;
+    }
+
     /// <summary>The program's backend started on the stand-in, with a phone port of its own.</summary>
     public static async Task<Services.BackendHost> StartBackendAsync()
     {
