@@ -97,7 +97,8 @@ internal sealed class TroubleshootingWindow : Window
     void DetachQuery(StartPage start) =>
         start.DetachedFromVisualTree += (_, _) => query = start.Query;
 
-    /// <summary>Composes a support e-mail with captured diagnostics.</summary>
+    /// <summary>Composes a support e-mail with captured diagnostics and the troubleshooting log,
+    /// each cut to the same number of newest lines so the link stays short enough.</summary>
     void ContactSupport() =>
-        SupportEmail.ComposeAsync(this, entries => SupportDiagnostics.Capture(backend, entries));
+        SupportEmail.ComposeAsync(this, entries => SupportDiagnostics.Capture(backend, entries) + "\n" + engine.Log.Text(entries));
 }
