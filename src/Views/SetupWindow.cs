@@ -190,16 +190,13 @@ internal sealed class SetupWindow : Window
             back.Padding = new Thickness(10, 2);
             footerActions.Children.Add(back);
         }
-        // While another device is being paired, Cancel is the only phase action offered, in place
-        // of the usual ones.
+        // While another device is being paired, Cancel comes before the phase's own actions, so
+        // the earlier device can be restored from any step.
         if (model.IsPairingAnotherDevice)
         {
             footerActions.Children.Add(Components.Button(Localizer.T("setup.cancel"), model.CancelPairingAnotherDevice));
         }
-        else
-        {
-            foreach (var child in PhaseFooterActions()) footerActions.Children.Add(child);
-        }
+        foreach (var child in PhaseFooterActions()) footerActions.Children.Add(child);
         // Rebuilds an open details sheet so that its status rows show the new model state.
         if (sheetLayer.IsVisible) ShowDetails();
     }
