@@ -101,8 +101,9 @@ internal sealed partial class WhereItLivesWindow : Window
     {
         // Closing first keeps a repeated call from leaving two overlays on screen.
         Dismiss();
-        var screen = owner.Screens.Primary;
-        // With no primary screen there is nothing to measure against, so nothing is shown.
+        // Without a primary screen (as under X11) the first screen stands in, as in TrayPlacement;
+        // with no screen at all there is nothing to measure against, so nothing is shown.
+        var screen = owner.Screens.Primary ?? owner.Screens.All.FirstOrDefault();
         if (screen is null) return;
 
         DiagnosticLog.Append("Setup: showing where the Companion lives");
