@@ -29,6 +29,17 @@ internal static class SupportDiagnostics
         text.AppendLine($"{AppInfo.DisplayName} {AppInfo.Version} (build {AppInfo.Build})");
         text.AppendLine($"OS: {RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture}), {RuntimeInformation.FrameworkDescription}");
 
+        // The setup guide's story comes first, as the guide's copy button promises its readers.
+        if (setup is not null)
+        {
+            text.AppendLine();
+            text.AppendLine("Setup guide");
+            text.AppendLine($"Phase: {setup.Phase}");
+            text.AppendLine($"Support complete: {setup.IsSupportComplete}");
+            Line(text, "Problem", setup.Problem);
+            if (setup.DeviceLines is not null) text.AppendLine(setup.DeviceLines);
+        }
+
         var runtime = backend.Runtime;
         text.AppendLine();
         text.AppendLine("Device support");
@@ -65,16 +76,6 @@ internal static class SupportDiagnostics
         else
         {
             text.AppendLine("Status: none received");
-        }
-
-        if (setup is not null)
-        {
-            text.AppendLine();
-            text.AppendLine("Setup guide");
-            text.AppendLine($"Phase: {setup.Phase}");
-            text.AppendLine($"Support complete: {setup.IsSupportComplete}");
-            Line(text, "Problem", setup.Problem);
-            if (setup.DeviceLines is not null) text.AppendLine(setup.DeviceLines);
         }
 
         var log = DiagnosticLog.Recent;
