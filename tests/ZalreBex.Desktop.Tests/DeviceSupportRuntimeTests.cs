@@ -89,16 +89,6 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
         return path;
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++)
-        {
-            await Task.Delay(100);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done());
-    }
-
     [AvaloniaFact]
     public async Task FirstInstallReportsItsStepsAndTheBackendRunsFromTheInstalledRuntime()
     {
@@ -110,7 +100,7 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
         using var backend = new BackendHost(runtime);
 
         await backend.StartAsync();
-        await Until(() => backend.Status is not null);
+        await StandIns.Until(() => backend.Status is not null);
 
         Assert.Contains((DeviceSupportState.Installing, Localizer.T("runtime.downloadingPython"), null), steps);
         Assert.Contains((DeviceSupportState.Installing, Localizer.F("runtime.installingCount", 0, 1), 60), steps);
@@ -165,7 +155,7 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
         await Answer(DeviceSupportUpdateChoice.Quit);
         Assert.Equal((1, DeviceSupportState.NeedsUpdate, null), (quits, runtime.State, backend.Status));
         await Answer(DeviceSupportUpdateChoice.Later);
-        await Until(() => backend.Status is not null);
+        await StandIns.Until(() => backend.Status is not null);
         Assert.Equal((DeviceSupportState.Ready, "4.0.0", true), (runtime.State, runtime.InstalledVersion, runtime.UpdatePending));
 
         // "Update now" fails: the previous runtime starts again, with no second install begun.
@@ -212,7 +202,7 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
         var runtime = new DeviceSupportRuntime();
         using var backend = new BackendHost(runtime);
         await backend.StartAsync();
-        await Until(() => backend.Status is not null);
+        await StandIns.Until(() => backend.Status is not null);
         var stray = Path.Combine(runtime.InstallDirectory, "stray.txt");
         File.WriteAllText(stray, "");
         // The backend sends a status when it starts, and otherwise only when something changes.
@@ -220,7 +210,7 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
         backend.Message += frame => statuses += frame.GetProperty("type").GetString() == "status" ? 1 : 0;
 
         await backend.UpdateDeviceSupportAsync();
-        await Until(() => statuses > 0);
+        await StandIns.Until(() => statuses > 0);
 
         Assert.False(File.Exists(stray));
         Assert.Equal((DeviceSupportState.Ready, null), (runtime.State, backend.Failure));

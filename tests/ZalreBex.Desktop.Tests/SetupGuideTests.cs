@@ -33,9 +33,7 @@ public sealed class SetupGuideTests : IDisposable
     {
         // The PC check only connects to Apple's port, so a listener already there serves as well.
         try { appleService.Start(); } catch (SocketException) { appleService = null; }
-        var python = Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
-            .Select(folder => Path.Combine(folder, "python3")).First(File.Exists);
-        Environment.SetEnvironmentVariable("ZALREBEX_PYTHON", python);
+        Environment.SetEnvironmentVariable("ZALREBEX_PYTHON", StandIns.Python);
         Environment.SetEnvironmentVariable("ZALREBEX_STUB_PORT", "0");
         Environment.SetEnvironmentVariable("ZALREBEX_STUB_DEVICES", devices);
         AppSettings.Shared.HasCompletedOnboarding = false;
@@ -57,23 +55,23 @@ public sealed class SetupGuideTests : IDisposable
         Phones(new { identifier = Ios17, name = "Seventeen", osVersion = "17.4", trusted = true });
         var backend = await Backend();
         var model = Own(new SetupViewModel(backend));
-        await Until(() => model.CanContinuePreparation);
+        await StandIns.Until(() => model.CanContinuePreparation);
         model.ContinueAfterPreparation();
         model.ContinueAfterAppleDevices();
-        await Until(() => model.AvailableDevices.Count == 1);
+        await StandIns.Until(() => model.AvailableDevices.Count == 1);
         model.SelectDevice(model.AvailableDevices[0]);
-        await Until(() => model.Phase == SetupPhase.DeveloperMode);
+        await StandIns.Until(() => model.Phase == SetupPhase.DeveloperMode);
         // Developer Mode is passed only once the iPhone reports it on.
         model.ContinueAfterDeveloperMode();
         Assert.Equal(SetupPhase.DeveloperMode, model.Phase);
         Phones(new { identifier = Ios17, name = "Seventeen", osVersion = "17.4", trusted = true, developerMode = true });
-        await Until(() => model.DeveloperModeReady);
+        await StandIns.Until(() => model.DeveloperModeReady);
         model.ContinueAfterDeveloperMode();
         model.ContinueAfterWireless();
-        await Until(() => model.Phase == SetupPhase.Pairing);
+        await StandIns.Until(() => model.Phase == SetupPhase.Pairing);
         await Phone(backend, model.PairingPin);
         // A first run offers Remote Device before Ready.
-        await Until(() => model.Phase == SetupPhase.RemoteDevice);
+        await StandIns.Until(() => model.Phase == SetupPhase.RemoteDevice);
         model.SkipRemoteDevice();
         Assert.Equal(SetupPhase.Ready, model.Phase);
         model.Complete();
@@ -85,15 +83,15 @@ public sealed class SetupGuideTests : IDisposable
     {
         Phones(new { identifier = Ios15, name = "Fifteen", osVersion = "15.7", trustAnswer = "deny" });
         var model = Own(new SetupViewModel(await Backend()));
-        await Until(() => model.CanContinuePreparation);
+        await StandIns.Until(() => model.CanContinuePreparation);
         model.ContinueAfterPreparation();
         model.ContinueAfterAppleDevices();
-        await Until(() => model.AvailableDevices.Count == 1);
+        await StandIns.Until(() => model.AvailableDevices.Count == 1);
         model.SelectDevice(model.AvailableDevices[0]);
-        await Until(() => model.DeviceState.Kind == DeviceStateKind.TrustDenied);
+        await StandIns.Until(() => model.DeviceState.Kind == DeviceStateKind.TrustDenied);
         Phones(new { identifier = Ios15, name = "Fifteen", osVersion = "15.7", trustAnswer = "accept" });
         model.RequestTrustAgain();
-        await Until(() => model.Phase == SetupPhase.Wireless);
+        await StandIns.Until(() => model.Phase == SetupPhase.Wireless);
         Assert.True(model.TrustedDevice?.IsTrusted);
     }
 
@@ -117,10 +115,10 @@ public sealed class SetupGuideTests : IDisposable
         // Each step of the other device's walk still offers its own way on beside Cancel.
         await Click(window, "setup.continue");
         await Click(window, "Seventeen");
-        await Until(() => Text(window, Localizer.T("setup.unlockAndTrust")) is not null);
+        await StandIns.Until(() => Text(window, Localizer.T("setup.unlockAndTrust")) is not null);
         await Click(window, "setup.cancel");
         await Click(window, "setup.continue");
-        await Until(() => Find(window, "setup.pairAnother") is not null);
+        await StandIns.Until(() => Find(window, "setup.pairAnother") is not null);
         Assert.Null(Find(window, "setup.cancel"));
         Assert.Equal(Ios15, AppSettings.Shared.SelectedDeviceIdentifier);
     }
@@ -135,7 +133,7 @@ public sealed class SetupGuideTests : IDisposable
         await Click(window, "remote.next");
         await Click(window, "remote.next");
         await Click(window, "remote.pair");
-        await Until(() => Find(window, "remote.next") is { IsEffectivelyEnabled: true });
+        await StandIns.Until(() => Find(window, "remote.next") is { IsEffectivelyEnabled: true });
         Assert.NotNull(Text(window, Localizer.T("remote.done")));
         // A status poll that brings nothing new keeps the page, so focus and the reply stay.
         var next = Find(window, "remote.next");
@@ -151,7 +149,7 @@ public sealed class SetupGuideTests : IDisposable
     {
         var backend = Own(new BackendHost(new DeviceSupportRuntime()));
         await backend.StartAsync();
-        await Until(() => backend.Status is not null);
+        await StandIns.Until(() => backend.Status is not null);
         return backend;
     }
 
@@ -194,14 +192,7 @@ public sealed class SetupGuideTests : IDisposable
 
     private static async Task Click(Window window, string key)
     {
-        await Until(() => Find(window, key) is not null);
+        await StandIns.Until(() => Find(window, key) is not null);
         Find(window, key)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition() && waited < 20_000; waited += 50)
-            await Task.Delay(50);
-        Assert.True(condition());
     }
 }

@@ -33,7 +33,7 @@ internal static class StandIns
     }
 
     /// <summary>Runs the UI thread's posted work until the condition holds.</summary>
-    public static async Task Until(Func<bool> condition, string what)
+    public static async Task Until(Func<bool> condition, string what = "the condition")
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (!condition())

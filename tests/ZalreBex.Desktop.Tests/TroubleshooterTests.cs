@@ -22,8 +22,7 @@ public sealed class TroubleshooterTests : IDisposable
     {
         var devices = Path.Combine(TestData.Folder(), "devices.json");
         File.WriteAllText(devices, """[{"identifier": "00008110-TEST", "name": "Test iPhone", "osVersion": "17.4"}]""");
-        Environment.SetEnvironmentVariable("ZALREBEX_PYTHON", (Environment.GetEnvironmentVariable("PATH") ?? "")
-            .Split(Path.PathSeparator).Select(folder => Path.Combine(folder, "python3")).First(File.Exists));
+        Environment.SetEnvironmentVariable("ZALREBEX_PYTHON", StandIns.Python);
         Environment.SetEnvironmentVariable("ZALREBEX_STUB_PORT", "0");
         Environment.SetEnvironmentVariable("ZALREBEX_STUB_DEVICES", devices);
         // Refused at once, so the update check fails without waiting on a network.
@@ -43,15 +42,9 @@ public sealed class TroubleshooterTests : IDisposable
         if (start)
         {
             await host.StartAsync();
-            await Until(() => host.Status is not null);
+            await StandIns.Until(() => host.Status is not null);
         }
         return new TroubleshootEngine(host, new WindowsTroubleshootSystem(), new CompanionControl(host, new UpdateService(), () => { }), log);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
     }
 
     private static ProblemSession Session(TroubleshootEngine engine, string problem) =>
@@ -125,7 +118,7 @@ public sealed class TroubleshooterTests : IDisposable
         Assert.True((await engine.RunFixAsync("restart_server")).Ok);
         Assert.Equal("UNKNOWN_FIX", (await engine.RunFixAsync("no_such_fix")).Code);
         Assert.True((await engine.RunFixAsync("new_pin")).Ok);
-        await Until(() => Pin() != pin);
+        await StandIns.Until(() => Pin() != pin);
     }
 
     [AvaloniaFact]
