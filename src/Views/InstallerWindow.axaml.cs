@@ -206,7 +206,9 @@ internal sealed class InstallerWindow : Window
         catch (Exception ex)
         {
             DiagnosticLog.Append($"Installer: failed: {ex}");
-            // Marks the running step failed so the list shows where it stopped.
+            // Marks the running step failed so the list shows where it stopped. Progress posts its
+            // reports, so yielding first lets the ones still queued add that step.
+            await Task.Yield();
             steps.Fail();
             ShowResult("CrossFill", Components.Red);
             heading.Text = Localizer.T(mode == InstallerMode.Update ? "installer.updateFailed" : "installer.installFailed");
@@ -231,6 +233,7 @@ internal sealed class InstallerWindow : Window
         catch (Exception ex)
         {
             DiagnosticLog.Append($"Installer: uninstall failed: {ex}");
+            await Task.Yield();
             steps.Fail();
             ShowResult("CrossFill", Components.Red);
             heading.Text = Localizer.F("installer.removeFailed", "ZalreBex Companion");
