@@ -136,6 +136,15 @@ def runtime_state(folder):
     return {"python": platform.python_version(), "pinned": pinned, "missing": missing}
 
 
+def default_route():
+    """Whether the kernel's IPv4 routing table has a default route (destination 0.0.0.0)."""
+    try:
+        with open("/proc/net/route") as table:
+            return any(line.split()[1] == "00000000" for line in list(table)[1:])
+    except OSError:
+        return False
+
+
 def probe(host, port, timeout=3):
     """None when a TCP connection to host:port opens, else why not."""
     try:
@@ -658,7 +667,11 @@ class Backend:
             return result(check, "fail", reason="missing_packages", packages=missing) if missing \
                 else result(check, "ok", python=self.runtime["python"], packages=self.runtime["pinned"])
         if check == "internet":
-            host, _, port = (os.environ.get("ZALREBEX_STUB_INTERNET") or "www.apple.com:443").rpartition(":")
+            # Without a host:port of the run's choosing nothing is sent off this machine: the check
+            # then asks only whether the machine has a default route at all.
+            if not os.environ.get("ZALREBEX_STUB_INTERNET"):
+                return result(check, "ok" if default_route() else "fail")
+            host, _, port = os.environ["ZALREBEX_STUB_INTERNET"].rpartition(":")
             try:
                 socket.getaddrinfo(host, int(port))
             except OSError as error:

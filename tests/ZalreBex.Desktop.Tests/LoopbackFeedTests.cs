@@ -44,8 +44,8 @@ public sealed class LoopbackFeedTests : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", null);
-        Environment.SetEnvironmentVariable("ZALREBEX_ANNOUNCEMENTS_URL", null);
+        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", TestData.NoServer);
+        Environment.SetEnvironmentVariable("ZALREBEX_ANNOUNCEMENTS_URL", TestData.NoServer);
         AppSettings.Shared.DismissedAnnouncementIds = savedDismissed;
         listener.Close();
     }

@@ -9,8 +9,16 @@ internal static class TestData
     /// any test touches the program's static state.
     /// </summary>
     [ModuleInitializer]
-    internal static void UseTemporaryDataFolder() =>
+    internal static void UseTemporaryDataFolder()
+    {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder());
+        // Feeds point at a loopback port nothing listens on unless a test serves them, so no
+        // test reaches for the built-in servers.
+        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", NoServer);
+        Environment.SetEnvironmentVariable("ZALREBEX_ANNOUNCEMENTS_URL", NoServer);
+    }
+
+    public const string NoServer = "http://127.0.0.1:9/";
 
     public static string Folder()
     {

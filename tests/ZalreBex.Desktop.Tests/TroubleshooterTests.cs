@@ -13,7 +13,7 @@ namespace ZalreBex.Desktop.Tests;
 [Collection(ProcessStateCollection.Name)]
 public sealed class TroubleshooterTests : IDisposable
 {
-    private static readonly string[] Settings = ["ZALREBEX_PYTHON", "ZALREBEX_STUB_PORT", "ZALREBEX_STUB_DEVICES", "ZALREBEX_UPDATE_FEED"];
+    private static readonly string[] Settings = ["ZALREBEX_PYTHON", "ZALREBEX_STUB_PORT", "ZALREBEX_STUB_DEVICES"];
     private readonly Dictionary<string, string?> saved = Settings.ToDictionary(name => name, Environment.GetEnvironmentVariable);
     private readonly List<BackendHost> hosts = [];
     private readonly TroubleshootLog log = new();
@@ -25,8 +25,6 @@ public sealed class TroubleshooterTests : IDisposable
         Environment.SetEnvironmentVariable("ZALREBEX_PYTHON", StandIns.Python);
         Environment.SetEnvironmentVariable("ZALREBEX_STUB_PORT", "0");
         Environment.SetEnvironmentVariable("ZALREBEX_STUB_DEVICES", devices);
-        // Refused at once, so the update check fails without waiting on a network.
-        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", "http://127.0.0.1:9/");
     }
 
     public void Dispose()

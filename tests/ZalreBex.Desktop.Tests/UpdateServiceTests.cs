@@ -43,7 +43,7 @@ public sealed class UpdateServiceTests : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", null);
+        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", TestData.NoServer);
         AppSettings.Shared.SkippedUpdateBuild = savedSkip;
         listener.Close();
     }
