@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -18,7 +16,7 @@ namespace ZalreBex.Desktop.Tests;
 public sealed class DeviceSupportRuntimeTests : IDisposable
 {
     private readonly string folder = TestData.Folder();
-    private readonly HttpListener server = new();
+    private readonly LoopbackServer server = new();
     private readonly Dictionary<string, string?> saved = [];
     private readonly TimeSpan[] backoff = DeviceSupportRuntime.DownloadBackoff;
     private readonly Func<string, long?> freeBytes = DiskSpace.FreeBytes;
@@ -29,13 +27,8 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
 
     public DeviceSupportRuntimeTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        server.Prefixes.Add(url);
-        server.Start();
-        _ = Task.Run(Serve);
+        url = server.Prefix;
+        server.Answer = _ => served;
         foreach (var (name, value) in new[] { ("ZALREBEX_BACKEND", folder), ("ZALREBEX_PYTHON", null), ("ZALREBEX_STUB_PORT", "0") })
         {
             saved[name] = Environment.GetEnvironmentVariable(name);
@@ -48,32 +41,16 @@ public sealed class DeviceSupportRuntimeTests : IDisposable
 
     public void Dispose()
     {
-        server.Close();
+        server.Dispose();
         foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
         DeviceSupportRuntime.DownloadBackoff = backoff;
         DiskSpace.FreeBytes = freeBytes;
     }
 
-    private async Task Serve()
-    {
-        while (true)
-        {
-            HttpListenerContext context;
-            try { context = await server.GetContextAsync(); }
-            catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
-            var body = served;
-            context.Response.StatusCode = body is null ? 404 : 200;
-            if (body is not null) await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        }
-    }
-
     /// <summary>Builds the backend folder with a lock that pins this version, and serves its archive.</summary>
     private void Make(string version)
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
-        var start = new ProcessStartInfo("python3", [Path.Combine(root, "stubs", "make-device-support.py"), folder, "--url-base", url, "--version", version])
+        var start = new ProcessStartInfo(StandIns.Python, [Path.Combine(StandIns.Repository, "stubs", "make-device-support.py"), folder, "--url-base", url, "--version", version])
         { RedirectStandardOutput = true };
         using var maker = Process.Start(start)!;
         maker.WaitForExit();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using ZalreBex.Desktop.Localization;
 using ZalreBex.Desktop.Services;
@@ -14,40 +12,17 @@ namespace ZalreBex.Desktop.Tests;
 [Collection(ProcessStateCollection.Name)]
 public sealed class LoopbackFeedTests : IDisposable
 {
-    private readonly HttpListener listener = new();
+    private readonly LoopbackServer server = new();
     private readonly Dictionary<string, byte[]> files = [];
     private readonly List<string> savedDismissed = [.. AppSettings.Shared.DismissedAnnouncementIds];
-    private readonly string prefix;
-
-    public LoopbackFeedTests()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
-                var body = files.GetValueOrDefault(context.Request.Url!.AbsolutePath, []);
-                context.Response.ContentLength64 = body.Length;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
-    }
+    public LoopbackFeedTests() => server.Answer = path => files.GetValueOrDefault(path, []);
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", TestData.NoServer);
         Environment.SetEnvironmentVariable("ZALREBEX_ANNOUNCEMENTS_URL", TestData.NoServer);
         AppSettings.Shared.DismissedAnnouncementIds = savedDismissed;
-        listener.Close();
+        server.Dispose();
     }
 
     private void Serve(string path, string text) => files[path] = Encoding.UTF8.GetBytes(text);
@@ -59,9 +34,9 @@ public sealed class LoopbackFeedTests : IDisposable
         // the size is off as well. The verified case is the key overload in UpdateServiceTests.
         Serve("/setup.exe", "installer bytes");
         Serve("/appcast.json", $$"""
-            {"version": "9.9.9", "build": {{AppInfo.Build + 1}}, "url": "{{prefix}}setup.exe", "length": 3, "edSignature": "c2ln"}
+            {"version": "9.9.9", "build": {{AppInfo.Build + 1}}, "url": "{{server.Prefix}}setup.exe", "length": 3, "edSignature": "c2ln"}
             """);
-        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", prefix + "appcast.json");
+        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", server.Prefix + "appcast.json");
         var service = new UpdateService();
         var update = await service.CheckAsync(true);
 
@@ -79,7 +54,7 @@ public sealed class LoopbackFeedTests : IDisposable
               {"id": "test-older", "title": "T", "message": "M", "publishedAt": "2025-01-01T00:00:00Z"},
               {"id": "test-newer", "title": "T", "message": "M", "publishedAt": "2025-02-01T00:00:00Z"}]}
             """);
-        Environment.SetEnvironmentVariable("ZALREBEX_ANNOUNCEMENTS_URL", prefix + "announcements.json");
+        Environment.SetEnvironmentVariable("ZALREBEX_ANNOUNCEMENTS_URL", server.Prefix + "announcements.json");
         var service = new AnnouncementService();
 
         await service.RefreshAsync();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -12,40 +10,21 @@ namespace ZalreBex.Desktop.Tests;
 [Collection(ProcessStateCollection.Name)]
 public sealed class UpdateServiceTests : IDisposable
 {
-    private readonly HttpListener listener = new();
+    private readonly LoopbackServer server = new();
     private readonly int savedSkip = AppSettings.Shared.SkippedUpdateBuild;
     private string feed = "";
 
     public UpdateServiceTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var prefix = $"http://127.0.0.1:{port}/";
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
-                var body = Encoding.UTF8.GetBytes(feed);
-                context.Response.ContentLength64 = body.Length;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
-        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", prefix + "appcast.json");
+        server.Answer = _ => Encoding.UTF8.GetBytes(feed);
+        Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", server.Prefix + "appcast.json");
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("ZALREBEX_UPDATE_FEED", TestData.NoServer);
         AppSettings.Shared.SkippedUpdateBuild = savedSkip;
-        listener.Close();
+        server.Dispose();
     }
 
     private void Serve(int build, string url = "http://127.0.0.1:1/setup.exe", bool withSignature = true) =>
