@@ -132,6 +132,22 @@ public sealed class TroubleshooterTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task TheProxyCheckReadsTheUsersInternetSettings()
+    {
+        var engine = await EngineAsync(start: false);
+        var hive = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "registry", "HKEY_CURRENT_USER.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(hive)!);
+        File.WriteAllText(hive, """
+            { "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings": { "ProxyEnable": 1, "ProxyServer": "proxy.test:8080" } }
+            """);
+        var set = await engine.RunNativeAsync("proxy", "");
+        File.Delete(hive);
+
+        Assert.Equal(("set", "proxy.test:8080"), (set.Text("reason"), set.Text("server")));
+        Assert.Equal("none", (await engine.RunNativeAsync("proxy", "")).Text("reason"));
+    }
+
+    [AvaloniaFact]
     public async Task TheFullCheckupCountsItsProgressAndListsTheProblemsFound()
     {
         var progress = new List<(int Done, int Total)>();
@@ -142,7 +158,7 @@ public sealed class TroubleshooterTests : IDisposable
         Assert.Equal(((0, total), (total, total)), (progress[0], progress[^1]));
         Assert.Contains("device_not_trusted", found);
         Assert.Contains("app_updates", found);
-        // Passed and informational answers (PIN), and skipped ones (sign-in off Windows), are no problem.
+        // Passed and informational answers (PIN), and skipped ones (sign-in outside the installed copy), are no problem.
         Assert.DoesNotContain("app_pin_rejected", found);
         Assert.DoesNotContain("app_login", found);
         // Remote problems fail by design while remote access is off.

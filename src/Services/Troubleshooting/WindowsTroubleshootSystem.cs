@@ -7,8 +7,9 @@ using Microsoft.Win32;
 namespace ZalreBex.Desktop.Services.Troubleshooting;
 
 /// <summary>
-/// The machine as the troubleshooter sees it. The checks already skip the Windows-only
-/// questions elsewhere, so off Windows the remaining members answer plainly rather than fail.
+/// The machine as the troubleshooter sees it. The registry answers go through whatever
+/// registry the build has; the checks already skip the Windows-only questions elsewhere, so off
+/// Windows the members that need Windows itself answer plainly rather than fail.
 /// </summary>
 internal sealed class WindowsTroubleshootSystem : ITroubleshootSystem
 {
@@ -49,7 +50,6 @@ internal sealed class WindowsTroubleshootSystem : ITroubleshootSystem
     /// </summary>
     public AppleServiceState AppleService()
     {
-        if (!OperatingSystem.IsWindows()) return new AppleServiceState(false, AppleServiceName);
         using var key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{AppleServiceName}");
         return new AppleServiceState(key is not null, AppleServiceName);
     }
@@ -71,7 +71,6 @@ internal sealed class WindowsTroubleshootSystem : ITroubleshootSystem
     /// </summary>
     public string Proxy()
     {
-        if (!OperatingSystem.IsWindows()) return "";
         using var settings = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
         if (settings is null) return "";
         if (settings.GetValue("ProxyEnable") is int and not 0 && settings.GetValue("ProxyServer") is string { Length: > 0 } server)
@@ -83,10 +82,9 @@ internal sealed class WindowsTroubleshootSystem : ITroubleshootSystem
     /// <summary>
     /// Null outside the installed copy: only that one registers itself to open at sign-in.
     /// </summary>
-    public bool? LaunchAtLogin =>
-        OperatingSystem.IsWindows() && Installation.IsRunningInstalledCopy ? OpenAtLogin.IsEnabled : null;
+    public bool? LaunchAtLogin => Installation.IsRunningInstalledCopy ? OpenAtLogin.IsEnabled : null;
 
-    public bool SetLaunchAtLogin(bool enabled) => OperatingSystem.IsWindows() && OpenAtLogin.Set(enabled);
+    public bool SetLaunchAtLogin(bool enabled) => OpenAtLogin.Set(enabled);
 
     public async Task<int?> RunElevatedAsync(string executable, string arguments)
     {
