@@ -16,8 +16,7 @@ public sealed class InstallationTests : IDisposable
     private const string Entry = @"Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ZalreBexCompanion";
     private const string Run = @"Software\\Microsoft\\Windows\\CurrentVersion\\Run";
 
-    private static readonly string Hive = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "registry", "HKEY_CURRENT_USER.json");
+    private static readonly string Hive = TestData.UserHive;
 
     /// <summary>Writes the hive the stand-in reads, with the uninstall entry and the installed file.</summary>
     private static void Installed(string version, int build, bool file = true, string run = "")

@@ -60,8 +60,7 @@ public class SettingsWindowTests
         Assert.False(Installation.OpensAtSignIn);
 
         // The stand-in registry refuses writes while its file is read-only.
-        var hive = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "registry", "HKEY_CURRENT_USER.json");
+        var hive = TestData.UserHive;
         File.SetAttributes(hive, FileAttributes.ReadOnly);
         try
         {

@@ -20,6 +20,10 @@ internal static class TestData
 
     public const string NoServer = "http://127.0.0.1:9/";
 
+    /// <summary>The registry stand-in's HKEY_CURRENT_USER file in this run's data folder.</summary>
+    public static string UserHive => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "registry", "HKEY_CURRENT_USER.json");
+
     public static string Folder()
     {
         var folder = Path.Combine(Path.GetTempPath(), "zalrebex-tests-" + Guid.NewGuid().ToString("N"));

@@ -135,7 +135,7 @@ public sealed class TroubleshooterTests : IDisposable
     public async Task TheProxyCheckReadsTheUsersInternetSettings()
     {
         var engine = await EngineAsync(start: false);
-        var hive = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "registry", "HKEY_CURRENT_USER.json");
+        var hive = TestData.UserHive;
         Directory.CreateDirectory(Path.GetDirectoryName(hive)!);
         File.WriteAllText(hive, """
             { "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings": { "ProxyEnable": 1, "ProxyServer": "proxy.test:8080" } }
