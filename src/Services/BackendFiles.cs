@@ -84,7 +84,9 @@ internal static class BackendFiles
 
             try
             {
-                if (Directory.Exists(target))
+                // A tree another instance completed meanwhile is kept: it may be running from it,
+                // and the move below then fails into the catch.
+                if (Directory.Exists(target) && !File.Exists(Path.Combine(target, ".complete")))
                 {
                     Directory.Delete(target, true);
                 }
@@ -96,10 +98,11 @@ internal static class BackendFiles
             }
 
             DiagnosticLog.Append($"Extracted backend files to {target}");
-            // Every sibling except the current target is removed, including other processes'
-            // staging folders and older versions.
+            // Every sibling except the current target and a running instance's staging folder is
+            // removed, including older versions and staging folders of ended processes.
             foreach (var directory in Directory.EnumerateDirectories(root)
-                         .Where(d => !string.Equals(d, target, StringComparison.OrdinalIgnoreCase)))
+                         .Where(d => !string.Equals(d, target, StringComparison.OrdinalIgnoreCase)
+                                     && !IsRunningInstanceStaging(d)))
             {
                 try
                 {
@@ -111,6 +114,24 @@ internal static class BackendFiles
                 }
             }
             return target;
+        }
+    }
+
+    /// <summary>A "{hash}.{process id}.tmp" folder whose process is still running.</summary>
+    private static bool IsRunningInstanceStaging(string directory)
+    {
+        if (Path.GetFileName(directory).Split('.') is not [_, var id, "tmp"] || !int.TryParse(id, out var processId))
+        {
+            return false;
+        }
+        try
+        {
+            using var process = System.Diagnostics.Process.GetProcessById(processId);
+            return true;
+        }
+        catch (ArgumentException)
+        {
+            return false;
         }
     }
 }

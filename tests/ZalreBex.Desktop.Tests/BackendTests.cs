@@ -101,14 +101,19 @@ public sealed class BackendTests
         Assert.True(File.Exists(Path.Combine(extracted, "python-windows.json")));
 
         // A tree without its completion marker is an interrupted extraction and is redone, and
-        // redoing it sweeps older trees away.
+        // redoing it sweeps older trees away, but not another running instance's staging folder.
         var stale = Path.Combine(AppInfo.DataDirectory, "Backend", "stale");
         Directory.CreateDirectory(stale);
+        using var other = Process.Start("sleep", "30")!;
+        var staging = $"{extracted}.{other.Id}.tmp";
+        Directory.CreateDirectory(staging);
         File.Delete(Path.Combine(extracted, ".complete"));
         File.Delete(Path.Combine(extracted, "backend", "server.py"));
         Assert.Equal(extracted, BackendFiles.Locate());
         Assert.True(File.Exists(Path.Combine(extracted, "backend", "server.py")));
         Assert.False(Directory.Exists(stale));
+        Assert.True(Directory.Exists(staging));
+        other.Kill();
 
         var own = TestData.Folder();
         Environment.SetEnvironmentVariable("ZALREBEX_BACKEND", own);
