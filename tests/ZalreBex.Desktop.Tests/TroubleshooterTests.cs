@@ -179,6 +179,26 @@ public sealed class TroubleshooterTests : IDisposable
     }
 
     [Fact]
+    public async Task AQueryThatWritesMuchErrorTextStillAnswers()
+    {
+        // A PowerShell stand-in on PATH that fills the error pipe before it writes its answer.
+        var folder = TestData.Folder();
+        var script = Path.Combine(folder, "powershell.exe");
+        File.WriteAllText(script, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\necho '[]'\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        try
+        {
+            Assert.Equal("[]\n", await WindowsQueries.RunAsync("Get-NetConnectionProfile"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public void TheLogKeepsPinsAndTokensOut()
     {
         var text = new TroubleshootLog { CurrentPin = () => "482913" };

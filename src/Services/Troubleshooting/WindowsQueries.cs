@@ -50,9 +50,11 @@ internal static class WindowsQueries
             TimeSpan.FromSeconds(30));
         try
         {
-            // Standard output is read to the end before waiting for exit, so the child cannot
-            // block on a full pipe.
+            // Both streams are read to the end before waiting for exit, standard error alongside,
+            // so the child cannot block on a full pipe.
+            var errors = process.StandardError.ReadToEndAsync(timeout.Token);
             var output = await process.StandardOutput.ReadToEndAsync(timeout.Token);
+            await errors;
             await process.WaitForExitAsync(timeout.Token);
             // A nonzero exit code yields null even when output was written.
             return process.ExitCode == 0 ? output : null;
