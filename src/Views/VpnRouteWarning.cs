@@ -81,8 +81,8 @@ internal sealed class VpnRouteWarning
     public void Show(IReadOnlyList<string> networks)
     {
         View.IsVisible = networks.Count > 0;
-        // Only the first network appears in the text, even when several are passed.
-        body.Text = networks.Count > 0 ? Localizer.F("menu.vpnUnroutedText", networks[0]) : "";
+        // Every network passed is listed in the text.
+        body.Text = networks.Count > 0 ? Localizer.F("menu.vpnUnroutedText", string.Join(", ", networks)) : "";
         Apply();
     }
 

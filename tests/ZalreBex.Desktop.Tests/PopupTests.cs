@@ -72,6 +72,18 @@ public sealed class PopupTests
         service.Kill();
     }
 
+    [AvaloniaFact]
+    public void TheVpnRouteWarningListsEveryUnroutedNetwork()
+    {
+        var footer = new RemoteAccessFooter(new Window(), () => { });
+        footer.Update(JsonDocument.Parse("""
+            {"has_vpn": true, "vpn_routes_installed": true,
+             "vpn_route_problems": [{"network": "10.10.0.0/24"}, {"network": "10.11.0.0/24"}]}
+            """).RootElement);
+        var text = footer.View.GetLogicalDescendants().OfType<TextBlock>().Single(block => block.Text?.Contains("10.10.0.0/24") == true).Text;
+        Assert.Contains("10.11.0.0/24", text);
+    }
+
     [Fact]
     public void TheTrayIsAtTheFarEndOfTheTaskbar()
     {
