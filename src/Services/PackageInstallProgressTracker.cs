@@ -129,7 +129,8 @@ internal sealed partial class PackageInstallProgressTracker
         var name = Normalized(token.Split('=')[0]);
         return packageNames.Contains(name)
             ? name
-            : packageNames.FirstOrDefault(package => name.StartsWith(package + "-", StringComparison.Ordinal));
+            : packageNames.Where(package => name.StartsWith(package + "-", StringComparison.Ordinal))
+                .MaxBy(package => package.Length);
     }
 
     private static string Normalized(string value) => value.Trim().Replace('_', '-').Replace('.', '-').ToLowerInvariant();
