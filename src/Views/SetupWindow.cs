@@ -46,7 +46,8 @@ internal sealed class SetupWindow : Window
     /// </summary>
     private SetupPhase? renderedPhase;
     private bool showWhy;
-    private bool showTips;
+    // The user's own choice to show or hide the tips; null until the link is used.
+    private bool? showTips;
     private bool codeCopied;
     private bool diagnosticsCopied;
     /// <summary>
@@ -165,7 +166,8 @@ internal sealed class SetupWindow : Window
         {
             // Expanded explanation, tips and the remote guide belong to a single visit to a phase
             // and start collapsed on each new phase.
-            showWhy = showTips = remoteGuideOpen = false;
+            showWhy = remoteGuideOpen = false;
+            showTips = null;
             renderedPhase = model.Phase;
             phaseHost.Content = PhaseContent();
             AnimatePhaseIn();
@@ -530,9 +532,9 @@ internal sealed class SetupWindow : Window
     {
         var device = model.AvailableDevices.FirstOrDefault();
         var detected = device is not null;
-        // Tips open on their own after 15 s without a detected device. The icon is hidden while
-        // tips are shown, so the page fits.
-        var tipsVisible = showTips || (!detected && model.TimeInPhase > TimeSpan.FromSeconds(15));
+        // Tips open on their own after 15 s without a detected device, unless the user chose
+        // otherwise. The icon is hidden while tips are shown, so the page fits.
+        var tipsVisible = showTips ?? (!detected && model.TimeInPhase > TimeSpan.FromSeconds(15));
         var stack = PhaseStack(tipsVisible ? 14 : 20,
             Hero(detected ? "CheckFill" : "PhoneAndLaptop",
                 detected ? Components.Green : Components.Accent,
