@@ -271,6 +271,8 @@ internal sealed class InstallerWindow : Window
     {
         var steps = new InstallerSteps();
         body.Content = steps;
+        // A retry hides the previous attempt's result badge.
+        badge.Opacity = 0;
         actions.Children.Clear();
         // Progress runs its callback on the context it was created on, which here is the UI
         // thread, so the steps list can be updated from the installer.
