@@ -167,7 +167,8 @@ public sealed class DeviceSupportRuntime
 
     public void Cancel()
     {
-        try { if (pip is { HasExited: false }) pip.Kill(entireProcessTree: true); }
+        // Read once: the install thread may clear the field at any moment.
+        try { if (pip is { HasExited: false } running) running.Kill(entireProcessTree: true); }
         catch (InvalidOperationException) { }
     }
 
@@ -355,8 +356,9 @@ public sealed class DeviceSupportRuntime
         await Task.WhenAll(Observe(pip.StandardOutput), Observe(pip.StandardError));
         await pip.WaitForExitAsync();
         var exitCode = pip.ExitCode;
-        // pip is cleared only after a normal exit. If the process fails to start or a read throws,
-        // the field keeps pointing at the process for Cancel.
+        // pip is disposed and cleared only after a normal exit. If the process fails to start or a
+        // read throws, the field keeps pointing at the process for Cancel.
+        pip.Dispose();
         pip = null;
         if (exitCode != 0)
             throw output.Failure(exitCode);
