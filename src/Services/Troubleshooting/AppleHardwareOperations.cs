@@ -42,7 +42,7 @@ public interface ICompanionControl
 public interface ITroubleshootSystem
 {
     bool IsWindows { get; }
-    Task<FirewallState?> FirewallAsync(string devicesParameter);
+    Task<FirewallState?> FirewallAsync(string programPath);
     Task<IReadOnlyList<NetworkProfile>?> NetworkProfilesAsync();
     AppleServiceState AppleService();
     PowerState Power();

@@ -23,11 +23,11 @@ namespace ZalreBex.Desktop.Services.Troubleshooting
         /// </summary>
         private readonly HashSet<int> ticked = [];
 
-        public ProblemSession(TroubleshootEngine engine, Problem problem, string lang)
+        public ProblemSession(TroubleshootEngine engine, Problem problem, string source)
         {
             this.engine = engine;
             Problem = problem;
-            engine.Log.Opened(problem.Id, lang);
+            engine.Log.Opened(problem.Id, source);
         }
 
         public Problem Problem { get; }

@@ -33,7 +33,7 @@ public sealed partial class TroubleshootLog
 
 	public IReadOnlyList<string> Entries { get { lock (gate) return [.. entries]; } }
 
-	public void Opened(string version, string? app) => Add($"opened {version}{(app is null ? "" : $" ({app})")}");
+	public void Opened(string problem, string? source) => Add($"opened {problem}{(source is null ? "" : $" ({source})")}");
 
 	public void Check(CheckResult result, bool recheck = false)
 	{
@@ -44,7 +44,7 @@ public sealed partial class TroubleshootLog
 	public void Fix(FixResult result) =>
 		Add($"fix {result.Id}: {(result.Ok ? "done" : "failed")}{(result.Ok && string.IsNullOrEmpty(result.Message) ? "" : $" ({result.Code}{(string.IsNullOrEmpty(result.Message) ? "" : ": " + Clip(result.Message!, 160))})")}");
 
-	public void FixCanceled(string step) => Add($"fix {step}: canceled");
+	public void FixCanceled(string fix) => Add($"fix {fix}: canceled");
 
 	public void Step(string step, bool done) => Add($"step \"{step}\": {(done ? "done" : "not done")}");
 

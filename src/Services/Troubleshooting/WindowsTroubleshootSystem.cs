@@ -21,11 +21,11 @@ internal sealed class WindowsTroubleshootSystem : ITroubleshootSystem
     public bool IsWindows => OperatingSystem.IsWindows();
 
     // Null (a failed query) is what the check turns into "couldn't ask".
-    public async Task<FirewallState?> FirewallAsync(string devicesParameter)
+    public async Task<FirewallState?> FirewallAsync(string programPath)
     {
         // Without a program path no rule can be looked up, and reporting the rules as missing
         // would offer a fix that allows nothing.
-        if (devicesParameter.Length == 0) return null;
+        if (programPath.Length == 0) return null;
         // The path travels in the child's environment, so quotes or $ in it never reach the
         // script text. Profile names are lowercased here because the parser keys on them as given.
         var output = await WindowsQueries.RunAsync("""
@@ -35,7 +35,7 @@ internal sealed class WindowsTroubleshootSystem : ITroubleshootSystem
                 Get-NetFirewallRule | Where-Object { $_.Direction -eq 'Inbound' } | ForEach-Object {
                 @{ enabled = ($_.Enabled -eq 'True'); allow = ($_.Action -eq 'Allow'); profile = $_.Profile.ToString() } })
             ConvertTo-Json -Compress -Depth 4 -InputObject @{ profiles = $profiles; rules = $rules }
-            """, new Dictionary<string, string> { ["ZALREBEX_FIREWALL_PROGRAM"] = devicesParameter });
+            """, new Dictionary<string, string> { ["ZALREBEX_FIREWALL_PROGRAM"] = programPath });
         return output is null ? null : WindowsQueries.ParseFirewall(output);
     }
 

@@ -23,10 +23,10 @@ internal static class Troubleshooter
     /// Wires the engine to the host, once Shell has one. Until then
     /// <see cref="IsConfigured"/> is false and every entry point stays hidden.
     /// </summary>
-    public static void Configure(BackendHost host, UpdateService updates, Action applySettings)
+    public static void Configure(BackendHost host, UpdateService updates, Action showUpdates)
     {
         backend = host;
-        engine = new TroubleshootEngine(host, new WindowsTroubleshootSystem(), new CompanionControl(host, updates, applySettings));
+        engine = new TroubleshootEngine(host, new WindowsTroubleshootSystem(), new CompanionControl(host, updates, showUpdates));
 
         // The device's handshake PIN, when its status reports one.
         TroubleshootLog.Shared.CurrentPin = () =>
