@@ -97,8 +97,7 @@ public sealed class UpdateService
 
         // This is stored only after the feed parsed completely. A failed fetch or a malformed feed
         // leaves the timestamp unchanged, so the next hourly tick tries again.
-        var checked_ = DateTimeOffset.UtcNow;
-        settings.LastUpdateCheck = checked_;
+        settings.LastUpdateCheck = DateTimeOffset.UtcNow;
         settings.Save();
         DiagnosticLog.Append($"Update check: feed has {update.Version} ({update.Build}); " +
                              $"running {AppInfo.Version} ({AppInfo.Build})");
