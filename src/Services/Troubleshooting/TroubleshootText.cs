@@ -115,9 +115,9 @@ public static partial class TroubleshootText
         if (item is JsonObject object_)
         {
             // An object item shows its name, else its address, else its udid, else nothing.
-            return ((JsonNode?)object_["name"])?.ToString()
-                ?? (((JsonNode?)object_["address"])?.ToString()
-                    ?? ((JsonNode?)object_["udid"])?.ToString()
+            return object_["name"]?.ToString()
+                ?? (object_["address"]?.ToString()
+                    ?? object_["udid"]?.ToString()
                     ?? "");
         }
         // Non-string scalars such as numbers or booleans keep their JSON text.
