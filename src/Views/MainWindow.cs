@@ -43,9 +43,9 @@ public sealed class MainWindow:Window
     double maximumHeight=440;
     bool fitting;
 
-    public MainWindow(BackendHost a,Action b)
+    public MainWindow(BackendHost backend,Action checkForUpdates)
     {
-        backend=a;checkForUpdates=b;
+        this.backend=backend;this.checkForUpdates=checkForUpdates;
         Title="ZalreBex Companion";Width=320;Height=440;CanResize=false;ShowInTaskbar=false;WindowDecorations=WindowDecorations.None;Topmost=true;
         // Escape hides the panel instead of closing it, so the window and its backend
         // subscriptions stay alive.
