@@ -39,9 +39,9 @@ internal sealed class RemoteAccessMockup : Border
     /// </summary>
     private readonly TranslateTransform slide = new(0, 346);
 
-    public RemoteAccessMockup(string a, string b, bool c)
+    public RemoteAccessMockup(string address, string companionTitle, bool phoneConnected)
     {
-        address = a;
+        this.address = address;
         Width = 160;
         Height = 346;
         CornerRadius = new CornerRadius(30);
@@ -66,8 +66,8 @@ internal sealed class RemoteAccessMockup : Border
             Child = new Panel { Children = { title, rowTouch } } };
 
         var content = new StackPanel { Spacing = 5, Children = {
-            Label(b, 9, Brushes.White, FontWeight.SemiBold, Avalonia.Layout.HorizontalAlignment.Left),
-            Label(Localizer.T(c ? "remote.mockConnectedWifi" : "remote.mockNotConnected"), 8, Secondary, horizontal: Avalonia.Layout.HorizontalAlignment.Left),
+            Label(companionTitle, 9, Brushes.White, FontWeight.SemiBold, Avalonia.Layout.HorizontalAlignment.Left),
+            Label(Localizer.T(phoneConnected ? "remote.mockConnectedWifi" : "remote.mockNotConnected"), 8, Secondary, horizontal: Avalonia.Layout.HorizontalAlignment.Left),
             remoteRow
         } };
         var remote = new Border { Background = Card, CornerRadius = new CornerRadius(12), Padding = new Thickness(8), Child = content };
@@ -115,36 +115,36 @@ internal sealed class RemoteAccessMockup : Border
         Update(0);
     }
 
-    private void Update(double a)
+    private void Update(double t)
     {
         // The loop runs 7.2 seconds. The sheet eases open from 2 to 2.4 s, stays open until 6 s,
         // and eases closed from 6 to 6.4 s. The window stays short of 7.2 so the loop restarts
         // with the sheet hidden.
-        var open = a < 2 ? 0 : a < 2.4 ? Ease((a - 2) / .4) : a < 6 ? 1 : a < 6.4 ? 1 - Ease((a - 6) / .4) : 0;
+        var open = t < 2 ? 0 : t < 2.4 ? Ease((t - 2) / .4) : t < 6 ? 1 : t < 6.4 ? 1 - Ease((t - 6) / .4) : 0;
         // 314 is the 346 height minus the sheet's 32 top margin, so at open = 0 the sheet sits
         // just below the visible area.
         slide.Y = (1 - open) * 314;
         dim.Opacity = .55 * open;
         // The row is pressed from 1.4 to 2 s, just before the sheet starts to open.
-        var pressed = a is >= 1.4 and < 2;
+        var pressed = t is >= 1.4 and < 2;
         remoteRow.Background = pressed ? Pressed : Brushes.Transparent;
         rowTouch.IsVisible = pressed;
         // The row reads "on" only after Save is pressed at 5.4 to 6 s, so it changes as the sheet
         // starts closing.
-        remoteValue.Text = Localizer.T(a < 6 ? "remote.mockOff" : "remote.mockOn") + " ›";
+        remoteValue.Text = Localizer.T(t < 6 ? "remote.mockOff" : "remote.mockOn") + " ›";
         // Typing starts at 2.6 s and shows every character by 5.0 s. For example, with a
         // 20-character address at 3.8 s, (1.2 / 2.4) × 20 gives 10 characters. The clamp keeps the
         // slice inside the string before and after that window.
-        var chars = (int)Math.Clamp((a - 2.6) / 2.4 * address.Length, 0, address.Length);
-        var editing = a is >= 2.4 and < 5.4;
+        var chars = (int)Math.Clamp((t - 2.6) / 2.4 * address.Length, 0, address.Length);
+        var editing = t is >= 2.4 and < 5.4;
         // The sample address is a placeholder and appears only while the field is empty and not
-        // being edited. The caret switches every 0.4 s, because a × 2.5 steps one whole number per
+        // being edited. The caret switches every 0.4 s, because t × 2.5 steps one whole number per
         // 0.4 s and odd steps hide it.
-        fieldText.Text = (chars == 0 && !editing ? "100.101.102.103:47843" : address[..chars]) + (editing && (int)(a * 2.5) % 2 == 0 ? "|" : "");
+        fieldText.Text = (chars == 0 && !editing ? "100.101.102.103:47843" : address[..chars]) + (editing && (int)(t * 2.5) % 2 == 0 ? "|" : "");
         // Grey marks the placeholder and white marks typed text, matching the condition above.
         fieldText.Foreground = chars == 0 && !editing ? Secondary : Brushes.White;
         field.BorderThickness = new Thickness(editing ? 1 : 0);
-        var save = a is >= 5.4 and < 6;
+        var save = t is >= 5.4 and < 6;
         saveButton.Background = save ? Pressed : Field;
         ((TextBlock)saveButton.Child!).Foreground = chars == address.Length ? Brushes.White : Secondary;
         saveTouch.IsVisible = save;
@@ -154,7 +154,7 @@ internal sealed class RemoteAccessMockup : Border
     /// This is a cubic ease-out, and out-of-range input is clamped first. For example, 0.5 gives 1
     /// − 0.5³ = 0.875.
     /// </summary>
-    private static double Ease(double a) => 1 - Math.Pow(1 - Math.Clamp(a, 0, 1), 3);
+    private static double Ease(double t) => 1 - Math.Pow(1 - Math.Clamp(t, 0, 1), 3);
 
     private static Control StatusBar()
     {

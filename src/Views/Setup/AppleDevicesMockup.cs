@@ -139,35 +139,35 @@ internal sealed class AppleDevicesMockup : Border
         Update(0);
     }
 
-    private void Update(double a)
+    private void Update(double t)
     {
         // The loop is a 7.6-second timeline: the page fades in over 1.4–1.8 s, stays fully shown
         // until 7 s, then fades out over the last 0.6 s, so the cycle ends back on the empty state
         // it started from and the wrap at 7.6 does not jump.
-        double pageVisibility = a < 1.4 ? 0 : a < 1.8 ? Ease((a - 1.4) / .4) : a < 7 ? 1 : 1 - Ease((a - 7) / .6);
+        double pageVisibility = t < 1.4 ? 0 : t < 1.8 ? Ease((t - 1.4) / .4) : t < 7 ? 1 : 1 - Ease((t - 7) / .6);
         sidebarItems.Opacity = deviceContent.Opacity = pageVisibility;
         emptyState.Opacity = 1 - pageVisibility;
 
         // The device row shows the touch dot from 0.9 s and stays pressed from 1.4 s on, the same
         // moment its page starts to fade in.
-        bool deviceTouched = a is >= .9 and < 1.4;
+        bool deviceTouched = t is >= .9 and < 1.4;
         deviceTouch.IsVisible = deviceTouched;
-        deviceRow.Background = deviceTouched || a >= 1.4 ? Pressed : Brushes.Transparent;
+        deviceRow.Background = deviceTouched || t >= 1.4 ? Pressed : Brushes.Transparent;
         // The Wi-Fi row is highlighted from 2.2 s, the tap appears at 3 s and the tick lands at
         // 3.2 s, 0.2 s into the tap, so the press is seen before its result.
-        wifiRow.Background = a is >= 2.2 and < 3.5 ? Highlight : Brushes.Transparent;
-        checkTouch.IsVisible = a is >= 3 and < 3.5;
+        wifiRow.Background = t is >= 2.2 and < 3.5 ? Highlight : Brushes.Transparent;
+        checkTouch.IsVisible = t is >= 3 and < 3.5;
 
         // Once ticked, the box keeps its state until the loop wraps to 0.
-        bool enabled = a >= 3.2;
+        bool enabled = t >= 3.2;
         checkBox.Background = enabled ? Blue : Brushes.Transparent;
         checkBox.BorderThickness = new Thickness(enabled ? 0 : 1);
         ((GlyphIcon)checkBox.Child!).IsVisible = enabled;
 
         // The button reads apply only while the change is pending (3.2–5 s); its tap at 4.4–5 s
         // darkens it, and from 5 s it goes back to the grey sync look.
-        bool waiting = a is >= 3.2 and < 5;
-        bool touching = a is >= 4.4 and < 5;
+        bool waiting = t is >= 3.2 and < 5;
+        bool touching = t is >= 4.4 and < 5;
         buttonText.Text = Localizer.T(waiting ? "setup.mockApply" : "setup.mockSync");
         button.Background = waiting ? touching ? Brush.Parse("#2366D1") : Blue : Pressed;
         // Clearing rather than setting a colour lets the text fall back to its inherited
@@ -180,7 +180,7 @@ internal sealed class AppleDevicesMockup : Border
     /// Cubic ease-out, clamped to 0–1: for example 0.5 gives 1 − 0.5³ = 0.875, so most of a fade
     /// happens early.
     /// </summary>
-    private static double Ease(double a) => 1 - Math.Pow(1 - Math.Clamp(a, 0, 1), 3);
+    private static double Ease(double t) => 1 - Math.Pow(1 - Math.Clamp(t, 0, 1), 3);
 
     /// <summary>
     /// The negative horizontal margin cancels the padding, so the pressed background reaches past
