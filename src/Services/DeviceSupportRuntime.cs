@@ -185,10 +185,10 @@ public sealed class DeviceSupportRuntime
 
             var manifestText = await File.ReadAllTextAsync(ManifestPath);
             using var manifest = JsonDocument.Parse(manifestText);
-            string M(string name) => manifest.RootElement.GetProperty(name).ToString();
-            var sha256 = M("sha256");
+            string ManifestValue(string name) => manifest.RootElement.GetProperty(name).ToString();
+            var sha256 = ManifestValue("sha256");
             Directory.CreateDirectory(dataDirectory);
-            var archive = Path.Combine(dataDirectory, $"python-{M("version")}.tar.gz");
+            var archive = Path.Combine(dataDirectory, $"python-{ManifestValue("version")}.tar.gz");
             RemoveStaleArchives(archive);
             // A staging folder whose marker already matches comes from a run that finished
             // building but failed before the swap. It is swapped in as it is, with no download or
@@ -201,7 +201,7 @@ public sealed class DeviceSupportRuntime
                 var kept = File.Exists(archive) && await HashAsync(archive) == sha256;
                 var size = manifest.RootElement.GetProperty("size").GetInt64();
                 DiskSpace.Ensure(dataDirectory, DiskSpace.Required(size, downloading: !kept));
-                if (!kept) await DownloadWithRetriesAsync(M("url"), archive, size);
+                if (!kept) await DownloadWithRetriesAsync(ManifestValue("url"), archive, size);
                 // The hash is checked again after the download, and also after reuse. A mismatch
                 // deletes the archive so the next attempt downloads it fresh.
                 if (await HashAsync(archive) != sha256)
@@ -214,7 +214,7 @@ public sealed class DeviceSupportRuntime
                 // Any half-built staging folder from an earlier attempt is removed before
                 // unpacking into it.
                 RuntimeSwap.DeleteQuietly(staging);
-                await ExtractAsync(archive, staging, M("archive_root"));
+                await ExtractAsync(archive, staging, ManifestValue("archive_root"));
                 await InstallPackagesAsync(Path.Combine(staging, "python.exe"));
                 var marker = new JsonObject
                 {
@@ -249,8 +249,8 @@ public sealed class DeviceSupportRuntime
         catch (Exception error)
         {
             DiagnosticLog.Append($"Device support installation failed: {error.GetType().Name}: {error.Message}");
-            if (error is PipInstallException pip)
-                DiagnosticLog.Append($"[pip] {pip.Detail}");
+            if (error is PipInstallException pipFailure)
+                DiagnosticLog.Append($"[pip] {pipFailure.Detail}");
             // Staging is kept once it is complete, so a failure during the stop or swap step can
             // be resumed on the next run by the marker check above.
             if (!finished) RuntimeSwap.DeleteQuietly(staging);
