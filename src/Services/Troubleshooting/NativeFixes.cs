@@ -17,12 +17,10 @@ internal sealed class NativeFixes
 		// The leading rule delete removes any earlier inbound rules for the same program, so
 		// repeated runs leave exactly one allow rule; "&" runs the add even if the delete finds
 		// nothing.
-		var script = "/s /c \"" +
+		return "/s /c \"" +
 			$"netsh advfirewall firewall delete rule name=all dir=in program=\"{python}\" & " +
 			$"netsh advfirewall firewall add rule name=\"ZalreBex Companion\" dir=in action=allow program=\"{python}\" " +
 			$"enable=yes profile=private,public\"";
-
-		return script;
 	}
 
 	public NativeFixes(IDeviceBackend backend, ITroubleshootSystem system, ICompanionControl companion)
