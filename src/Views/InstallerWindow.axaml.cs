@@ -49,8 +49,8 @@ internal sealed class InstallerWindow : Window
         removeData = arguments.Contains("--remove-data");
 
         // Both uninstall modes share the uninstall title; every other mode counts as installing.
-        bool wrap = mode is InstallerMode.Uninstall or InstallerMode.UninstallNow;
-        Title = Localizer.F(wrap ? "installer.uninstallTitle" : "installer.installTitle", "ZalreBex Companion");
+        bool uninstalling = mode is InstallerMode.Uninstall or InstallerMode.UninstallNow;
+        Title = Localizer.F(uninstalling ? "installer.uninstallTitle" : "installer.installTitle", "ZalreBex Companion");
         Icon = AppAssets.AppIcon;
         Width = 600;
         Height = 500;

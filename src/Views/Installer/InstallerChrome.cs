@@ -44,18 +44,18 @@ static class InstallerChrome
 
     /// <summary>88px hero (app glyph) with a badge bottom-right, 100×100 box so the bubble
     /// never sits above its parent.</summary>
-    public static Control Hero(ContentControl phase)
+    public static Control Hero(ContentControl badge)
     {
         // The badge slot is sized to match Badge's 30px puck and pinned bottom-right inside the
         // 100×100 box, so it overlaps the 88px icon by up to 24px without spilling outside the
         // panel.
-        phase.Width = 30;
-        phase.Height = 30;
-        phase.HorizontalAlignment = HorizontalAlignment.Right;
-        phase.VerticalAlignment = VerticalAlignment.Bottom;
+        badge.Width = 30;
+        badge.Height = 30;
+        badge.HorizontalAlignment = HorizontalAlignment.Right;
+        badge.VerticalAlignment = VerticalAlignment.Bottom;
         // Opacity changes on the slot fade over 250ms, so callers can hide or show the badge by
         // setting Opacity.
-        phase.Transitions = new Transitions
+        badge.Transitions = new Transitions
         {
             new DoubleTransition { Property = Visual.OpacityProperty, Duration = System.TimeSpan.FromMilliseconds(250) },
         };
@@ -68,7 +68,7 @@ static class InstallerChrome
             {
                 new Image { Width = 88, Height = 88, HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center, Source = AppAssets.AppIconImage },
-                phase,
+                badge,
             }
         };
     }
