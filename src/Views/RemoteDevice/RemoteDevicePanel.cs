@@ -264,7 +264,7 @@ internal sealed class RemoteDevicePanel : UserControl
     private IEnumerable<Control> StepBody(int step)
     {
         // This local is true when no action is pending, and it enables the step's action buttons.
-        bool busy = this.busy == null;
+        bool idle = busy == null;
         if (step == 0) // 1: the phone requirements
         {
             yield return RemoteDeviceParts.IconRows(
@@ -302,7 +302,7 @@ internal sealed class RemoteDevicePanel : UserControl
             yield return RemoteDeviceParts.IconRows(RemoteDeviceParts.IconRow("Usb", Localizer.T("remote.reqPairedTitle"), Localizer.T("remote.reqPairedDetail")));
             yield return CheckLine("paired");
             var pair = Components.Prominent(Localizer.T("remote.pair"), async () => await Run("remote-pair", Localizer.T("remote.pairing")));
-            pair.IsEnabled = busy;
+            pair.IsEnabled = idle;
             yield return Left(pair);
         }
         else if (step == 3) // 4: the host switch
@@ -311,7 +311,7 @@ internal sealed class RemoteDevicePanel : UserControl
             // available here.
             if (status!.Enabled) { yield return RemoteDeviceParts.CheckPill(true, Localizer.T("remote.isOn")); yield break; }
             var turnOn = Components.Prominent(Localizer.T("remote.turnOn"), async () => await Run("remote-enable", null));
-            turnOn.IsEnabled = busy;
+            turnOn.IsEnabled = idle;
             yield return Left(turnOn);
         }
         else if (step == 4) // 5: the address to paste into the phone and start
@@ -323,7 +323,7 @@ internal sealed class RemoteDevicePanel : UserControl
             yield return RemoteDeviceParts.IconRows(RemoteDeviceParts.IconRow("Pc", Localizer.T("remote.reqAwakeTitle")));
             var test = Components.Button(Localizer.T("remote.test"), async () => await Run("remote-test", Localizer.T("remote.testing")));
             // Testing also requires the whole setup to be ready, not just an idle panel.
-            test.IsEnabled = busy && status!.Ready;
+            test.IsEnabled = idle && status!.Ready;
             yield return Left(test);
         }
     }

@@ -139,11 +139,11 @@ internal static class RemoteDeviceParts
     }
 
     /// The tinted band that says where setup stands — a green confirmation or a soft warning.
-    public static Control Banner(bool fixing, string text, Control? button = null)
+    public static Control Banner(bool ok, string text, Control? button = null)
     {
-        // When fixing is true the banner shows a green check; otherwise an orange error mark on an
+        // When ok is true the banner shows a green check; otherwise an orange error mark on an
         // orange tint.
-        var mark = fixing ? Components.BadgeIcon("CheckMark", 18, Components.Green) : Components.BadgeIcon("ErrorFill", 18, Components.Orange);
+        var mark = ok ? Components.BadgeIcon("CheckMark", 18, Components.Green) : Components.BadgeIcon("ErrorFill", 18, Components.Orange);
         var label = Components.Text(text, 13);
         label.VerticalAlignment = VerticalAlignment.Center;
         // The third Auto column stays empty and takes no width when no button is given.
@@ -159,7 +159,7 @@ internal static class RemoteDeviceParts
         return new Border
         {
             Child = row,
-            Background = fixing ? GreenTint : OrangeTint,
+            Background = ok ? GreenTint : OrangeTint,
             CornerRadius = new CornerRadius(10),
             Padding = new Avalonia.Thickness(12, 10),
         };
