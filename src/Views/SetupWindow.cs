@@ -495,7 +495,7 @@ internal sealed class SetupWindow : Window
         };
         // The listener row waits for the runtime, runs once the runtime is ready, and shows failed
         // when the listener reported an error.
-        var backend = model.IsListening ? RowState.Complete
+        var listener = model.IsListening ? RowState.Complete
             : model.ListenerError is not null ? RowState.Failed
             : model.IsRuntimeReady ? RowState.Working : RowState.Waiting;
         var statuses = new StackPanel { Width = 430 };
@@ -505,7 +505,7 @@ internal sealed class SetupWindow : Window
         statuses.Children.Add(Components.Divider(33));
         statuses.Children.Add(StatusRow(Localizer.F("setup.starting", "ZalreBex Companion"),
             model.ListenerError is not null ? Localizer.T("setup.connectionFailed")
-            : backend == RowState.Waiting ? Localizer.T("setup.waitingForSupport") : null, backend));
+            : listener == RowState.Waiting ? Localizer.T("setup.waitingForSupport") : null, listener));
         var stack = PhaseStack(24, Hero("Settings", Components.Accent, title, message, false), statuses);
         // A missing Apple Devices app takes precedence over a preparation error and offers the
         // Store link.
@@ -639,8 +639,8 @@ internal sealed class SetupWindow : Window
             : state.Kind is DeviceStateKind.TrustDenied or DeviceStateKind.Failed ? Components.Orange : Components.Accent;
         // The spinner shows while a selection is being confirmed, a scan is running or trust is
         // being requested.
-        var keepsWindowOpen = model.IsConfirmingDeviceSelection || model.IsScanningDevice || model.IsRequestingTrust;
-        var stack = PhaseStack(28, Hero(icon, color, title, message, keepsWindowOpen));
+        var busy = model.IsConfirmingDeviceSelection || model.IsScanningDevice || model.IsRequestingTrust;
+        var stack = PhaseStack(28, Hero(icon, color, title, message, busy));
         if (model.RequiresDeviceSelection)
         {
             stack.Children.Add(DevicePicker());
