@@ -22,7 +22,7 @@ public interface IDeviceBackend
     /// <summary>
     /// Each field is a name and value pair; a value may be null.
     /// </summary>
-    Task SendAsync(string type, params (string Name, JsonNode? Value)[] fields);
+    Task SendAsync(string command, params (string Name, JsonNode? Value)[] fields);
 }
 
 /// <summary>
