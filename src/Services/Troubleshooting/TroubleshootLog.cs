@@ -113,7 +113,7 @@ public sealed partial class TroubleshootLog
 		var all = Entries;
 		if (all.Count == 0) return "";
 		var printed = all.TakeLast(Math.Max(0, lines)).ToList();
-		var header = printed.Count < all.Count ? $"{"Troubleshooting log"} (newest {printed.Count} of {all.Count} entries)" : "Troubleshooting log";
+		var header = printed.Count < all.Count ? $"Troubleshooting log (newest {printed.Count} of {all.Count} entries)" : "Troubleshooting log";
 		return string.Join("\n", new[] { header }.Concat(printed));
 	}
 
