@@ -142,8 +142,7 @@ public sealed class MainWindow:Window
         Grid.SetColumn(text,1);row.Children.Add(text);
         Grid.SetColumn(runtimeVersion,2);row.Children.Add(runtimeVersion);
         Grid.SetColumn(close,3);row.Children.Add(close);
-        Border card=new(){Background=Brush.Parse("#1C808080"),CornerRadius=new(9),Padding=new(11,8),Margin=new(12,0),Child=row};
-        return card;
+        return new(){Background=Brush.Parse("#1C808080"),CornerRadius=new(9),Padding=new(11,8),Margin=new(12,0),Child=row};
     }
     void UpdateRuntimeCard()
     {

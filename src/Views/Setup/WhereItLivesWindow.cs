@@ -138,7 +138,7 @@ internal sealed partial class WhereItLivesWindow : Window
         button.IsDefault = true;
         button.HorizontalAlignment = HorizontalAlignment.Right;
 
-        var card = new Border
+        return new Border
         {
             Background = Brush.Parse("#F2202024"),
             BorderBrush = Brush.Parse("#3A3A42"),
@@ -150,7 +150,6 @@ internal sealed partial class WhereItLivesWindow : Window
             BoxShadow = BoxShadows.Parse("0 8 24 0 #66000000"),
             Child = new StackPanel { Spacing = 12, Children = { head, body, TaskbarSketch(), button } },
         };
-        return card;
     }
 
     /// <summary>
@@ -237,7 +236,7 @@ internal sealed partial class WhereItLivesWindow : Window
 
         // The bounce sits on the container rather than the glyph, so the offset moves along screen
         // axes no matter how the glyph is rotated.
-        var container = new Border
+        return new Border
         {
             Child = glyph,
             RenderTransform = bounce,
@@ -246,7 +245,6 @@ internal sealed partial class WhereItLivesWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
         };
-        return container;
     }
 
     private void Animate(double t)
