@@ -162,7 +162,7 @@ internal sealed class AppleDevicesMockup : Border
         bool enabled = t >= 3.2;
         checkBox.Background = enabled ? Blue : Brushes.Transparent;
         checkBox.BorderThickness = new Thickness(enabled ? 0 : 1);
-        ((GlyphIcon)checkBox.Child!).IsVisible = enabled;
+        checkBox.Child!.IsVisible = enabled;
 
         // The button reads apply only while the change is pending (3.2–5 s); its tap at 4.4–5 s
         // darkens it, and from 5 s it goes back to the grey sync look.
