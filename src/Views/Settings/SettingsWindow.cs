@@ -48,11 +48,11 @@ internal sealed class SettingsWindow : Window
         page.Children.Add(General());
         page.Children.Add(SettingsRows.Section(Localizer.T("settings.pairing"), SettingsRows.Row(
             Localizer.T("settings.pairingPin"), null,
-            SettingsRows.Action(Localizer.T("menu.regenerate"), () => backend.SendAsync("rotate_pin"))!)));
+            SettingsRows.Action(Localizer.T("menu.regenerate"), () => backend.SendAsync("rotate_pin")))));
         page.Children.Add(Updates());
         page.Children.Add(SettingsRows.Section(Localizer.T("settings.deviceSupport"),
             SettingsRows.Row(Localizer.T("menu.deviceSupport"), Localizer.T("settings.deviceSupportDetail"), repair),
-            SettingsRows.Row(Localizer.T("remote.title"), Localizer.T("settings.remoteDetail"), SettingsRows.Action(Localizer.T("settings.openButton"), openRemoteDevice)!)));
+            SettingsRows.Row(Localizer.T("remote.title"), Localizer.T("settings.remoteDetail"), SettingsRows.Action(Localizer.T("settings.openButton"), openRemoteDevice))));
         page.Children.Add(Help());
         var footer = Components.Text("© 2026 Jordan Ellery", 12, Components.Muted);
         footer.HorizontalAlignment = HorizontalAlignment.Center;
@@ -123,7 +123,7 @@ internal sealed class SettingsWindow : Window
                 settings.Save();
             })),
         SettingsRows.Row(Localizer.F("menu.version", AppInfo.Version, AppInfo.Build), null,
-            SettingsRows.Action(Localizer.T("menu.checkForUpdates"), checkForUpdates)!));
+            SettingsRows.Action(Localizer.T("menu.checkForUpdates"), checkForUpdates)));
 
     /// <summary>Everything for getting help, in one place: support (with diagnostics attached),
     /// troubleshooting, a copyable diagnostics summary, and the acknowledgements.</summary>
@@ -137,15 +137,15 @@ internal sealed class SettingsWindow : Window
             if (Clipboard is { } cb)
                 await cb.SetTextAsync(SupportDiagnostics.Capture(backend, int.MaxValue, null));
             copy.Content = Localizer.T("setup.diagnosticsCopied");
-        })!;
+        });
         return SettingsRows.Section(Localizer.T("settings.help"),
             SettingsRows.Row(Localizer.T("help.support"), Localizer.T("settings.supportDetail"),
-                SettingsRows.Action(Localizer.T("setup.contactSupport"), () => SupportEmail.ComposeAsync(this, entries => SupportDiagnostics.Capture(backend, entries, null)))!),
+                SettingsRows.Action(Localizer.T("setup.contactSupport"), () => SupportEmail.ComposeAsync(this, entries => SupportDiagnostics.Capture(backend, entries, null)))),
             SettingsRows.Row(Localizer.T("troubleshoot.title"), Localizer.T("troubleshoot.settingsDetail"),
-                SettingsRows.Action(Localizer.T("settings.openButton"), () => Troubleshooter.Open(null, "from settings"))!),
+                SettingsRows.Action(Localizer.T("settings.openButton"), () => Troubleshooter.Open(null, "from settings"))),
             SettingsRows.Row(Localizer.T("menu.diagnostics"), Localizer.T("settings.diagnosticsDetail"), copy),
             SettingsRows.Row(Localizer.T("help.licensesTitle"), null,
-                SettingsRows.Action(Localizer.T("settings.openButton"), () => new LicensesWindow().Show())!));
+                SettingsRows.Action(Localizer.T("settings.openButton"), () => new LicensesWindow().Show())));
     }
 
     /// <summary>
