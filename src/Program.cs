@@ -152,10 +152,10 @@ public sealed class CompanionApp : Application
         // A second launch never builds a second tray icon: it signals this
         // instance and exits.
         SingleInstance.ListenForActivation(
-            () => TrayPlacement.Show(popup!, activate: false));
+            () => TrayPlacement.Show(popup, activate: false));
 
         var open = new NativeMenuItem(Localizer.F("menu.open", "ZalreBex Companion"));
-        open.Click += (_, _) => TrayPlacement.Show(popup!, activate: true);
+        open.Click += (_, _) => TrayPlacement.Show(popup, activate: true);
 
         var quit = new NativeMenuItem(Localizer.T("menu.quit"));
         quit.Click += async (_, _) =>
@@ -177,7 +177,7 @@ public sealed class CompanionApp : Application
         tray.Clicked += (_, _) =>
         {
             // The tray click toggles, so a second click hides an open popup.
-            if (popup!.IsVisible) popup.Hide();
+            if (popup.IsVisible) popup.Hide();
             else TrayPlacement.Show(popup, activate: true);
         };
 
