@@ -54,8 +54,9 @@ internal static class TrayPlacement
             var height = (int)Math.Round(popup.Height * scale);
             // The popup hugs the corner where the tray is: top right under a top taskbar, bottom
             // left beside a left one, bottom right otherwise.
-            var x = TrayLocation.Edge(screen.Bounds, work) == TaskbarEdge.Left ? work.X + gap : work.Right - width - gap;
-            var y = TrayLocation.Edge(screen.Bounds, work) == TaskbarEdge.Top ? work.Y + gap : work.Bottom - height - gap;
+            var edge = TrayLocation.Edge(screen.Bounds, work);
+            var x = edge == TaskbarEdge.Left ? work.X + gap : work.Right - width - gap;
+            var y = edge == TaskbarEdge.Top ? work.Y + gap : work.Bottom - height - gap;
             popup.Position = new PixelPoint(x, y);
         }
         popup.Show();
